@@ -179,8 +179,7 @@ WHERE DoctorCode = @doctor
         cmd.Parameters.AddWithValue("@doctor", doctorCode);
         cmd.Parameters.AddWithValue("@dt", appointmentDateTime.ToString("O"));
 
-        var countObj = await cmd.ExecuteScalarAsync(cancellationToken);
-        var count = Convert.ToInt32(countObj);
+        var count = Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken));
 
         return count == 0;
     }
